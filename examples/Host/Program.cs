@@ -17,13 +17,13 @@ namespace Host
             GameObject loader = Load();
             Console.WriteLine("Config file: " + Path.GetFullPath(loader.GetComponent<BaseUnityPlugin>().Config.ConfigFilePath));
             CustomPiece piece = PieceManager.Instance.GetPiece("Player_ForgeOfPotential");
-            if (piece != null) Print(piece);
+            if (piece != null) PrintAndBuild(piece);
             Console.WriteLine($"Loaded, health near, far, structure, attacked; Aoe damage, hits: {Strike()}");
             GameObject.DestroyImmediate(loader);
             Console.WriteLine($"Unloaded: {Strike()}");
         }
 
-        private static void Print(CustomPiece piece)
+        private static void PrintAndBuild(CustomPiece piece)
         {
             GameObject prefab = piece.PiecePrefab;
             WearNTear wearNTear = prefab.GetComponent<WearNTear>(), forge = PrefabManager.Instance.GetPrefab("forge").GetComponent<WearNTear>();
